@@ -644,6 +644,16 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
             }
         }
 
+        /// <summary>
+        /// Adds one packet per base geometry of every geometry in geoms.
+        /// </summary>
+        private void AddGeomsToGpList(List<GeometryPacket> gpList, List<IGmlGeometry> geoms, string renderName)
+        {
+            geoms.ForEach(
+                g => g.GetBaseGeometries().ForEach(
+                    actual => gpList.Add(new GeometryPacket(actual, new RenderSettings(renderName)))));
+        }
+
         private FVP.Base.Drawing.Entity.Text GetText(XmlNode n)
         {
             XmlNode geomNode = n.SelectSingleNode("ktjkiiwfs:tunnuspisteSijainti/gml:Point", this.nm);

@@ -169,7 +169,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
 
         protected void ExtractEpsgs(XmlDocument doc)
         {
-            System.Xml.XmlNamespaceManager xns = KuntaGml.Common.XmlHelper.NamespaceManager;
+            System.Xml.XmlNamespaceManager xns = Common.XmlHelper.NamespaceManager;
 
             // Only the first FeatureType is read, and its DefaultSRS is always the first entry in
             // the list.
