@@ -96,6 +96,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
             // Saves the user in the registry before the request
             // Passwords are never saved
             SaveUser();
+            client.Pwd = passwordBox.Password;
             client.RequestCapabilities();
         }
 
