@@ -824,7 +824,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                 if (this.HandleErrorResponse != null) this.HandleErrorResponse(doc);
 
 
-                int numMatches = 0;
+                int numMatches = doc.SelectNodes("/wfs:FeatureCollection/gml:featureMember", nm).Count;
 
                 if (numMatches == MmlWfsClient.MaxFeatures) return numMatches;
 
