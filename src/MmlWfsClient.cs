@@ -79,6 +79,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
             {
                 List<GeometryPacket> gps = new List<GeometryPacket>();
                     this.RecurseRequestFeatures(bbList[i], gps, "ktjkiiwfs:KiinteistorajanSijaintitiedot");
+                if (this.SelectedEpsg.SwitchXy) gps.ForEach(g => g.SwitchXy());
                 AddGeometries(gps);
 
             }
@@ -94,6 +95,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
             {
                 List<GeometryPacket> gps = new List<GeometryPacket>();
                 this.RecurseRequestFeatures(bbList[i], gps, "ktjkiiwfs:PalstanTunnuspisteenSijaintitiedot");
+                if (this.SelectedEpsg.SwitchXy) gps.ForEach(g => g.SwitchXy());
                 AddGeometries(gps);
 
             }
@@ -107,15 +109,8 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
 
             List<GeometryPacket> ret = new List<GeometryPacket>();
 
-            // The swap runs once, after both passes, over the deduplicated map. Each stored packet
-            // is therefore swapped exactly once.
-            if (this.SelectedEpsg.SwitchXy)
-            {
-                LastUniqueGeometries.Values.ToList().ForEach(
-                    gps => gps.ForEach(
-                        g => g.SwitchXy()));
-            }
-
+            // Each tile's packets were swapped before AddGeometries got them; the stored ones are
+            // the same packets, so they are not swapped again here.
             LastUniqueGeometries.Values.ToList().ForEach(
                 g => ret.AddRange(g));
             
@@ -135,7 +130,9 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
 
                 Parallel.For(0, four.Count, delegate(int i)
                 {
-                    this.RecurseRequestFeatures(four[i], temp, featureType);
+                    List<GeometryPacket> part = new List<GeometryPacket>();
+                    this.RecurseRequestFeatures(four[i], part, featureType);
+                    lock (temp) temp.AddRange(part);
                 }
                     );
             }
@@ -806,10 +803,12 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                     httpRequest.Credentials = new NetworkCredential(this.User, this.Pwd);
                     httpRequest.PreAuthenticate = true;
                 }
-                HttpWebResponse response = (HttpWebResponse)httpRequest.GetResponse();
-
-                StreamReader sr = new StreamReader(response.GetResponseStream());
-                string responseXml = sr.ReadToEnd();
+                string responseXml;
+                using (HttpWebResponse response = (HttpWebResponse)httpRequest.GetResponse())
+                using (StreamReader sr = new StreamReader(response.GetResponseStream()))
+                {
+                    responseXml = sr.ReadToEnd();
+                }
 
                 doc = new XmlDocument();
                 // With no resolver, external DTDs and entities are not fetched while the response

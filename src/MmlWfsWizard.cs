@@ -77,6 +77,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                 {
                     client.User = user.ToString();
                 }
+                regKey.Close();
             }
         }
 

@@ -146,9 +146,12 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                     httpRequest.Credentials = new NetworkCredential(this.User, this.Pwd);
                     httpRequest.PreAuthenticate = true;
                 }
-                HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse();
-                StreamReader sr = new StreamReader(httpResponse.GetResponseStream());
-                string serviceResponse = sr.ReadToEnd();
+                string serviceResponse;
+                using (HttpWebResponse httpResponse = (HttpWebResponse)httpRequest.GetResponse())
+                using (StreamReader sr = new StreamReader(httpResponse.GetResponseStream()))
+                {
+                    serviceResponse = sr.ReadToEnd();
+                }
 
                 // Parse the response
                 XmlDocument doc = new XmlDocument();
