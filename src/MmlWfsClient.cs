@@ -74,7 +74,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
             // Each tile gets its own packet list, so lists are not shared between the outer
             // parallel iterations.
             bbList = bbTotal.Partition(10000000D);
-            ConcurrentDictionary<int, List<GeometryPacket>> geomGetters = new ConcurrentDictionary<int, List<GeometryPacket>>();
             Parallel.For(0, bbList.Count, delegate(int i)
             {
                 List<GeometryPacket> gps = new List<GeometryPacket>();
@@ -90,7 +89,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
 
             this.HandleResponseWithProgress += HandleResponsePalstanTunnuspisteenSijaintitiedot;
             bbList = bbTotal.Partition(10000000D);
-            geomGetters = new ConcurrentDictionary<int, List<GeometryPacket>>();
             Parallel.For(0, bbList.Count, delegate(int i)
             {
                 List<GeometryPacket> gps = new List<GeometryPacket>();
@@ -189,7 +187,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
         {
             XmlNodeList nodes = doc.SelectNodes("/wfs:FeatureCollection/gml:featureMember/ktjkiiwfs:PalstanTietoja", this.nm);
 
-            XmlNode bounds = doc.SelectSingleNode("/wfs:FeatureCollection/gml:boundedBy", nm);
 
             foreach (XmlNode n in nodes)
             {
@@ -223,7 +220,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
 
                         // A copy of the list is stored, so later changes to gpList do not alter
                         // the stored entry.
-                        bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList.ToList()));
+                        bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList));
 
                         if (added)
                         {
@@ -278,7 +275,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
         {
             XmlNodeList nodes = doc.SelectNodes("/wfs:FeatureCollection/gml:featureMember/ktjkiiwfs:KiinteistorajanSijaintitiedot", this.nm);
 
-            XmlNode bounds = doc.SelectSingleNode("/wfs:FeatureCollection/gml:boundedBy", nm);
 
 
 
@@ -319,7 +315,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                         this.AddXdataForEachInList(n, gpList, "paivityspvm");
                         this.AddXdataForEachInList(n, gpList, "interpolointitapa");
                             
-                        bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList.ToList()));
+                        bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList));
 
                         if (added)
                         {
@@ -342,7 +338,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
         {
             XmlNodeList nodes = doc.SelectNodes("/wfs:FeatureCollection/gml:featureMember/ktjkiiwfs:PalstanTunnuspisteenSijaintitiedot", nm);
 
-            XmlNode bounds = doc.SelectSingleNode("/wfs:FeatureCollection/gml:boundedBy", nm);
 
             foreach (XmlNode n in nodes)
             {
@@ -363,7 +358,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                     {
                         this.AddXdataForEachInList(n, gpList, "paivityspvm");
 
-                        bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList.ToList()));
+                        bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList));
 
                         if (added)
                         {
@@ -419,7 +414,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                             this.AddXdataForEachInList(n, gpList, "nimi");
                             this.AddXdataForEachInList(n, gpList, "maapintaala");
 
-                            bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList.ToList()));
+                            bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList));
 
                             if (added)
                             {
@@ -444,7 +439,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
             {
                 XmlNodeList bords = doc.SelectNodes("/wfs:FeatureCollection/gml:featureMember/ktjkiiwfs:RekisteriyksikonTietoja/ktjkiiwfs:rekisteriyksikonPalstanTietoja/ktjkiiwfs:RekisteriyksikonPalstanTietoja", nm);
 
-                XmlNode bounds = doc.SelectSingleNode("/wfs:FeatureCollection/gml:boundedBy", nm);
 
                 foreach (XmlNode bord in bords)
                 {
@@ -467,7 +461,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                             this.AddXdataForEachInList(bord, gpList, "tekstiKartalla");
                             this.AddXdataForEachInList(bord, gpList, "rekisteriyksikonKiinteistotunnus");
 
-                            bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList.ToList()));
+                            bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList));
 
                             if (added)
                             {
@@ -551,7 +545,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                     this.AddXdataForEachInList(n, gpList, "olemassaolo");
                     this.AddXdataForEachInList(n, gpList, "paivityspvm");
 
-                    bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList.ToList()));
+                    bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList));
 
                     if (added)
                     {
@@ -598,7 +592,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                     this.AddXdataForEachInList(n, gpList, "paivityspvm");
                     this.AddXdataForEachInList(n, gpList, "interpolointitapa");
 
-                    bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList.ToList()));
+                    bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList));
 
                     if (added)
                     {
@@ -715,7 +709,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                 string nx = nums[j];
                 string ny = nums[j + 1];
 
-                pts.Add(new Point3d(Convert.ToDouble(ny,nfi), Convert.ToDouble(nx,nfi),Convert.ToDouble(0,nfi)));
+                pts.Add(new Point3d(Convert.ToDouble(ny,nfi), Convert.ToDouble(nx,nfi),0));
             }
 
             if (pts.Count == 1)
@@ -810,7 +804,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                     responseXml = sr.ReadToEnd();
                 }
 
-                doc = new XmlDocument();
                 // With no resolver, external DTDs and entities are not fetched while the response
                 // is being parsed.
                 doc.XmlResolver = null;
