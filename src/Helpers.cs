@@ -22,8 +22,8 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                 throw new ArgumentNullException("sender");
             }
             // ThrowOnNull returns its argument, so each check feeds straight into the next step.
-            var lamda = ThrowOnNull(Property, Property);
-            var member = ThrowOnNull(Property, lamda.Body as MemberExpression);
+            var lambda = ThrowOnNull(Property, Property);
+            var member = ThrowOnNull(Property, lambda.Body as MemberExpression);
             CheckIsProperty(Property, member);
             return member.Member.Name;
         }
@@ -42,13 +42,13 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
         /// <summary>
         /// Support NotifyPropertyChanged via lambdas
         /// </summary>
-        public static T ThrowOnNull<T>(Expression property, T lamda) where T : class
+        public static T ThrowOnNull<T>(Expression property, T lambda) where T : class
         {
-            if (lamda == null)
+            if (lambda == null)
             {
                 ThrowNotValidLambda(property);
             }
-            return lamda;
+            return lambda;
         }
 
         /// <summary>

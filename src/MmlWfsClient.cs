@@ -30,7 +30,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
     {
         public delegate void AddGeometriesDelegate( List<GeometryPacket> geometries);
         public delegate void HandleErrorResponseDelegate(XmlDocument doc);
-        public delegate void HandleResponseWithProgressDelegate(XmlDocument doc, List<GeometryPacket> AddGeometries);
+        public delegate void HandleResponseWithProgressDelegate(XmlDocument doc, List<GeometryPacket> currentGeomBuffer);
         private const string AppName = "KuntaGml";
         private const double TextSize = 3.5;
 
@@ -115,9 +115,9 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
             return ret;
         }
 
-        private void RecurseRequestFeatures(BoundingBox bb, List<GeometryPacket> temp, string featureType)
+        private void RecurseRequestFeatures(BoundingBox bb, List<GeometryPacket> currentGeomBuffer, string featureType)
         {
-            int res = this.RequestFeatures(bb, temp, featureType);
+            int res = this.RequestFeatures(bb, currentGeomBuffer, featureType);
 
             // A response that reaches the MaxFeatures cap is treated as possibly incomplete. The
             // box is then split and each part is requested again. Features that come back twice
@@ -130,7 +130,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                 {
                     List<GeometryPacket> part = new List<GeometryPacket>();
                     this.RecurseRequestFeatures(four[i], part, featureType);
-                    lock (temp) temp.AddRange(part);
+                    lock (currentGeomBuffer) currentGeomBuffer.AddRange(part);
                 }
                     );
             }
@@ -375,7 +375,7 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
 
 
         /// <summary>
-        /// Labels come from each parcel part (bord), while the registry unit attributes come from
+        /// Labels come from each parcel part, while the registry unit attributes come from
         /// the parent n. Every part label therefore carries its parent's kiinteistotunnus, nimi,
         /// maapintaala and related fields.
         /// </summary>
@@ -385,17 +385,17 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
 
             foreach (XmlNode n in nodes)
             {
-                XmlNodeList bords = n.SelectNodes("ktjkiiwfs:rekisteriyksikonPalstanTietoja/ktjkiiwfs:RekisteriyksikonPalstanTietoja", nm);
+                XmlNodeList parcelParts = n.SelectNodes("ktjkiiwfs:rekisteriyksikonPalstanTietoja/ktjkiiwfs:RekisteriyksikonPalstanTietoja", nm);
 
-                foreach (XmlNode bord in bords)
+                foreach (XmlNode parcelPart in parcelParts)
                 {
                     try
                     {
                         List<GeometryPacket> gpList = new List<GeometryPacket>();
 
-                        string gmlId = bord.Attributes.GetNamedItem("gml:id").Value;
+                        string gmlId = parcelPart.Attributes.GetNamedItem("gml:id").Value;
 
-                        FVP.Base.Drawing.Entity.Text rekTxt = this.GetRekText(bord);
+                        FVP.Base.Drawing.Entity.Text rekTxt = this.GetRekText(parcelPart);
                         if (rekTxt != null)
                         {
                             gpList.Add(new GeometryPacket(rekTxt, new RenderSettings("RekisteriyksikonTietojaTunnusPiste")));
@@ -404,9 +404,9 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
                         // Deduplication is keyed on the part's gml:id, not the registry unit's.
                         if (!this.LastUniqueGeometries.ContainsKey(gmlId))
                         {
-                            this.AddXdataForEachInList(bord, gpList, "paivityspvm");
-                            this.AddXdataForEachInList(bord, gpList, "tekstiKartalla");
-                            this.AddXdataForEachInList(bord, gpList, "rekisteriyksikonKiinteistotunnus");
+                            this.AddXdataForEachInList(parcelPart, gpList, "paivityspvm");
+                            this.AddXdataForEachInList(parcelPart, gpList, "tekstiKartalla");
+                            this.AddXdataForEachInList(parcelPart, gpList, "rekisteriyksikonKiinteistotunnus");
                             this.AddXdataForEachInList(n, gpList, "kiinteistotunnus");
                             this.AddXdataForEachInList(n, gpList, "olotila");
                             this.AddXdataForEachInList(n, gpList, "rekisteriyksikkolaji");
@@ -437,29 +437,29 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
 
             foreach (XmlNode n in nodes)
             {
-                XmlNodeList bords = doc.SelectNodes("/wfs:FeatureCollection/gml:featureMember/ktjkiiwfs:RekisteriyksikonTietoja/ktjkiiwfs:rekisteriyksikonPalstanTietoja/ktjkiiwfs:RekisteriyksikonPalstanTietoja", nm);
+                XmlNodeList parcelParts = doc.SelectNodes("/wfs:FeatureCollection/gml:featureMember/ktjkiiwfs:RekisteriyksikonTietoja/ktjkiiwfs:rekisteriyksikonPalstanTietoja/ktjkiiwfs:RekisteriyksikonPalstanTietoja", nm);
 
 
-                foreach (XmlNode bord in bords)
+                foreach (XmlNode parcelPart in parcelParts)
                 {
                     try
                     {
                         List<GeometryPacket> gpList = new List<GeometryPacket>();
 
-                        XmlNode geomNode = bord.SelectSingleNode("ktjkiiwfs:sijainti/gml:Surface", this.nm);
+                        XmlNode geomNode = parcelPart.SelectSingleNode("ktjkiiwfs:sijainti/gml:Surface", this.nm);
                         if (geomNode != null)
                         {
                             List<IGmlGeometry> geoms = GmlXmlInterpreter.GetSurface(geomNode as XmlElement);
                             this.AddGeomsToGpList(gpList, geoms, "RekisteriyksikonTietoja");
                         }
 
-                        string gmlId = bord.Attributes.GetNamedItem("gml:id").Value;
+                        string gmlId = parcelPart.Attributes.GetNamedItem("gml:id").Value;
 
                         if (!this.LastUniqueGeometries.ContainsKey(gmlId))
                         {
-                            this.AddXdataForEachInList(bord, gpList, "paivityspvm");
-                            this.AddXdataForEachInList(bord, gpList, "tekstiKartalla");
-                            this.AddXdataForEachInList(bord, gpList, "rekisteriyksikonKiinteistotunnus");
+                            this.AddXdataForEachInList(parcelPart, gpList, "paivityspvm");
+                            this.AddXdataForEachInList(parcelPart, gpList, "tekstiKartalla");
+                            this.AddXdataForEachInList(parcelPart, gpList, "rekisteriyksikonKiinteistotunnus");
 
                             bool added = this.LastUniqueGeometries.TryAdd(gmlId, new List<GeometryPacket>(gpList));
 
@@ -627,11 +627,11 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
         /// </summary>
         private void AddXdataForEachInList(XmlNode n, List<GeometryPacket> gpList, string nodeName)
         {
-            XmlNode rekId = n.SelectSingleNode("ktjkiiwfs:" + nodeName, this.nm);
+            XmlNode valueNode = n.SelectSingleNode("ktjkiiwfs:" + nodeName, this.nm);
 
-            if (rekId != null)
+            if (valueNode != null)
             {
-                gpList.ForEach(g => g.Xdata.Add(new Xdata(AppName, nodeName, Xdata.Types.String, rekId.InnerText)));
+                gpList.ForEach(g => g.Xdata.Add(new Xdata(AppName, nodeName, Xdata.Types.String, valueNode.InnerText)));
             }
         }
 
