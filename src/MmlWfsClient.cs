@@ -187,7 +187,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
         {
             XmlNodeList nodes = doc.SelectNodes("/wfs:FeatureCollection/gml:featureMember/ktjkiiwfs:PalstanTietoja", this.nm);
 
-
             foreach (XmlNode n in nodes)
             {
                 try
@@ -277,7 +276,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
 
 
 
-
             foreach (XmlNode n in nodes)
             {
                 try
@@ -337,7 +335,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
         private void HandleResponsePalstanTunnuspisteenSijaintitiedot(XmlDocument doc, List<GeometryPacket> currentGeomBuffer)
         {
             XmlNodeList nodes = doc.SelectNodes("/wfs:FeatureCollection/gml:featureMember/ktjkiiwfs:PalstanTunnuspisteenSijaintitiedot", nm);
-
 
             foreach (XmlNode n in nodes)
             {
@@ -438,7 +435,6 @@ namespace Cyvovo.Beldalio.KuntaGml.MmlWfs
             foreach (XmlNode n in nodes)
             {
                 XmlNodeList parcelParts = doc.SelectNodes("/wfs:FeatureCollection/gml:featureMember/ktjkiiwfs:RekisteriyksikonTietoja/ktjkiiwfs:rekisteriyksikonPalstanTietoja/ktjkiiwfs:RekisteriyksikonPalstanTietoja", nm);
-
 
                 foreach (XmlNode parcelPart in parcelParts)
                 {
